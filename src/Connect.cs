@@ -828,6 +828,7 @@ namespace UniSent2010_shared
 
         public static void DebugOut(string msg)
         {
+            System.Diagnostics.Debug.WriteLine(msg);
         }
     }
 }
