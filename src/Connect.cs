@@ -409,8 +409,8 @@ namespace UniSent2010_shared
                 object[] objValues = new object[] { };
                 Type t = item.GetType();
                 resp = t.InvokeMember(
-                    "messageClass",
-                    System.Reflection.BindingFlags.GetField | System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.Public,
+                    "MessageClass",
+                    System.Reflection.BindingFlags.GetField | System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance,
                     null, item, objValues
                 ).ToString();
 
@@ -797,11 +797,11 @@ namespace UniSent2010_shared
         /// <summary>
         /// This releases the runtime callable wrapper until its reference count reaches zero, so
         /// Outlook can free the object. The loop stops after about 50 releases so that a count that
-        /// never drops cannot spin forever. Null is ignored.
+        /// never drops cannot spin forever. Null and anything that is not a COM object are ignored.
         /// </summary>
         private void NAR(object o) //NAR = NullAndReleases
         {
-            if (o != null)
+            if (o != null && Marshal.IsComObject(o))
             {
                 try
                 {
@@ -809,8 +809,7 @@ namespace UniSent2010_shared
                     int iCntLoops = 0;
                     while (iCnt > 0)
                     {
-                        // ReleaseComObject returns the remaining count. Zero ends the loop, and a
-                        // non-COM object throws out through the finally.
+                        // ReleaseComObject returns the remaining count. Zero ends the loop.
                         iCnt = Marshal.ReleaseComObject(o);
                         iCntLoops++;
                         if (iCntLoops > 50)
