@@ -216,9 +216,11 @@ namespace UniSent2010_shared
                     // used for the type and ID checks.
                     foreach (Microsoft.Office.Interop.Outlook.MAPIFolder oFl in oFlds)
                     {
+                        NAR(oStore);
                         oStore = null;
                         try { oStore = oFl.Store; }
                         catch { }
+                        NAR(oFl);
                         if (oStore != null)
                         {
                             // The default is olPrimaryExchangeMailbox, so a store whose type
@@ -336,9 +338,11 @@ namespace UniSent2010_shared
                             catch { }
                             if (oFld != null)
                             {
+                                NAR(oStore);
                                 oStore = null;
                                 try { oStore = oFld.Store; }
                                 catch { }
+                                NAR(oFld);
                                 if (oStore != null)
                                 {
                                     Microsoft.Office.Interop.Outlook.OlExchangeStoreType oStoreType = Microsoft.Office.Interop.Outlook.OlExchangeStoreType.olPrimaryExchangeMailbox;
@@ -353,6 +357,7 @@ namespace UniSent2010_shared
                                         )
                                     {
                                         string sTmp = "";
+                                        NAR(oPa2);
                                         oPa2 = null;
                                         try { oPa2 = oStore.PropertyAccessor; }
                                         catch { }
@@ -538,6 +543,7 @@ namespace UniSent2010_shared
                         // lookup below then gets null and returns no folder.
                         if (String.Compare(sFlag1, sMachineName, true) != 0)
                         {
+                            NAR(oPa);
                             oPa = null;
                         }
                     }
@@ -558,6 +564,7 @@ namespace UniSent2010_shared
                         catch { }
                         if (String.Compare(sFlag1, sMachineName, true) != 0)
                         {
+                            NAR(oPa);
                             oPa = null;
                         }
                     }
@@ -578,6 +585,7 @@ namespace UniSent2010_shared
                         catch { }
                         if (String.Compare(sFlag1, sMachineName, true) != 0)
                         {
+                            NAR(oPa);
                             oPa = null;
                         }
                     }
@@ -598,6 +606,7 @@ namespace UniSent2010_shared
                         catch { }
                         if (String.Compare(sFlag1, sMachineName, true) != 0)
                         {
+                            NAR(oPa);
                             oPa = null;
                         }
                     }
@@ -618,6 +627,7 @@ namespace UniSent2010_shared
                         catch { }
                         if (String.Compare(sFlag1, sMachineName, true) != 0)
                         {
+                            NAR(oPa);
                             oPa = null;
                         }
                     }
@@ -638,6 +648,7 @@ namespace UniSent2010_shared
                         catch { }
                         if (String.Compare(sFlag1, sMachineName, true) != 0)
                         {
+                            NAR(oPa);
                             oPa = null;
                         }
                     }
@@ -663,10 +674,11 @@ namespace UniSent2010_shared
                     {
                         // Mail
                         try { myMail = (Microsoft.Office.Interop.Outlook.MailItem)myMail.Move(oMAPIFolder); }
-                        catch { }
+                        catch { myMail = null; }
                         if (myMail != null)
                         {
                             DebugOut("myMail != null");
+                            NAR(oPa);
                             oPa = myMail.PropertyAccessor;
                             // Save runs only when the author property was written, so a failed
                             // write leaves the moved item unsaved.
@@ -684,9 +696,10 @@ namespace UniSent2010_shared
                     {
                         // Meeting request
                         try { myMeeting = (Microsoft.Office.Interop.Outlook.MeetingItem)myMeeting.Move(oMAPIFolder); }
-                        catch { }
+                        catch { myMeeting = null; }
                         if (myMeeting != null)
                         {
+                            NAR(oPa);
                             oPa = myMeeting.PropertyAccessor;
                             if (this.SetAuthor(oPa))
                             {
@@ -698,9 +711,10 @@ namespace UniSent2010_shared
                     {
                         // Task request accept
                         try { myTaskRequestAccept = (Microsoft.Office.Interop.Outlook.TaskRequestAcceptItem)myTaskRequestAccept.Move(oMAPIFolder); }
-                        catch { }
+                        catch { myTaskRequestAccept = null; }
                         if (myTaskRequestAccept != null)
                         {
+                            NAR(oPa);
                             oPa = myTaskRequestAccept.PropertyAccessor;
                             if (this.SetAuthor(oPa))
                             {
@@ -712,9 +726,10 @@ namespace UniSent2010_shared
                     {
                         // Task request decline
                         try { myTaskRequestDecline = (Microsoft.Office.Interop.Outlook.TaskRequestDeclineItem)myTaskRequestDecline.Move(oMAPIFolder); }
-                        catch { }
+                        catch { myTaskRequestDecline = null; }
                         if (myTaskRequestDecline != null)
                         {
+                            NAR(oPa);
                             oPa = myTaskRequestDecline.PropertyAccessor;
                             if (this.SetAuthor(oPa))
                             {
@@ -726,9 +741,10 @@ namespace UniSent2010_shared
                     {
                         // Task request update
                         try { myTaskRequestUpdate = (Microsoft.Office.Interop.Outlook.TaskRequestUpdateItem)myTaskRequestUpdate.Move(oMAPIFolder); }
-                        catch { }
+                        catch { myTaskRequestUpdate = null; }
                         if (myTaskRequestUpdate != null)
                         {
+                            NAR(oPa);
                             oPa = myTaskRequestUpdate.PropertyAccessor;
                             if (this.SetAuthor(oPa))
                             {
@@ -740,9 +756,10 @@ namespace UniSent2010_shared
                     {
                         // Task request
                         try { myTaskRequest = (Microsoft.Office.Interop.Outlook.TaskRequestItem)myTaskRequest.Move(oMAPIFolder); }
-                        catch { }
+                        catch { myTaskRequest = null; }
                         if (myTaskRequest != null)
                         {
+                            NAR(oPa);
                             oPa = myTaskRequest.PropertyAccessor;
                             if (this.SetAuthor(oPa))
                             {
@@ -782,13 +799,15 @@ namespace UniSent2010_shared
                 catch { }
                 // This reads CurrentUser outside any try, so a failure here leaves the method by
                 // exception.
-                DebugOut("oNS.CurrentUser.Name = " + this.oNS.CurrentUser.Name);
-                try { oPa.SetProperty("http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/Author", this.oNS.CurrentUser.Name); }
+                Microsoft.Office.Interop.Outlook.Recipient oRc = this.oNS.CurrentUser;
+                DebugOut("oNS.CurrentUser.Name = " + oRc.Name);
+                try { oPa.SetProperty("http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/Author", oRc.Name); }
                 catch (System.Exception ex)
                 {
                     DebugOut("Exception caught: " + ex.ToString());
                     blnRetValue = false;
                 }
+                NAR(oRc);
             }
             DebugOut("blnRetValue = " + blnRetValue.ToString());
             return blnRetValue;
