@@ -664,6 +664,9 @@ namespace UniSent2010_shared
                     DebugOut("Before GetRightSentItemsFolder(oPa)");
                     oMAPIFolder = this.GetRightSentItemsFolder(oPa);
                 }
+                // The stamped item's accessor is not needed past the lookups.
+                NAR(oPa);
+                oPa = null;
                 if (oMAPIFolder != null)
                 {
                     DebugOut("oFld != null");
@@ -678,7 +681,6 @@ namespace UniSent2010_shared
                         if (myMail != null)
                         {
                             DebugOut("myMail != null");
-                            NAR(oPa);
                             oPa = myMail.PropertyAccessor;
                             // Save runs only when the author property was written, so a failed
                             // write leaves the moved item unsaved.
@@ -699,7 +701,6 @@ namespace UniSent2010_shared
                         catch { myMeeting = null; }
                         if (myMeeting != null)
                         {
-                            NAR(oPa);
                             oPa = myMeeting.PropertyAccessor;
                             if (this.SetAuthor(oPa))
                             {
@@ -714,7 +715,6 @@ namespace UniSent2010_shared
                         catch { myTaskRequestAccept = null; }
                         if (myTaskRequestAccept != null)
                         {
-                            NAR(oPa);
                             oPa = myTaskRequestAccept.PropertyAccessor;
                             if (this.SetAuthor(oPa))
                             {
@@ -729,7 +729,6 @@ namespace UniSent2010_shared
                         catch { myTaskRequestDecline = null; }
                         if (myTaskRequestDecline != null)
                         {
-                            NAR(oPa);
                             oPa = myTaskRequestDecline.PropertyAccessor;
                             if (this.SetAuthor(oPa))
                             {
@@ -744,7 +743,6 @@ namespace UniSent2010_shared
                         catch { myTaskRequestUpdate = null; }
                         if (myTaskRequestUpdate != null)
                         {
-                            NAR(oPa);
                             oPa = myTaskRequestUpdate.PropertyAccessor;
                             if (this.SetAuthor(oPa))
                             {
@@ -759,7 +757,6 @@ namespace UniSent2010_shared
                         catch { myTaskRequest = null; }
                         if (myTaskRequest != null)
                         {
-                            NAR(oPa);
                             oPa = myTaskRequest.PropertyAccessor;
                             if (this.SetAuthor(oPa))
                             {
