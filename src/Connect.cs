@@ -16,7 +16,7 @@ namespace UniSent2010_shared
         /// This is a named string property holding the sending computer's name. It is written in
         /// Application_ItemSend and compared in handleItemAdd, so both must use the same name.
         /// </summary>
-        private const string sPropName1 = "http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/OriginatorMachineName/0x0000001F";
+        private const string sPropOriginatorMachineName = "http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/OriginatorMachineName/0x0000001F";
         private Microsoft.Office.Interop.Outlook.Application oOutlook;
         Microsoft.Office.Interop.Outlook.MAPIFolder fldDefSent = null;
         Microsoft.Office.Interop.Outlook.Items itemsSent = null;
@@ -104,7 +104,7 @@ namespace UniSent2010_shared
                         // The stamp is written before sending so that it travels with the item
                         // into Sent Items. handleItemAdd reads it back there to tell items sent
                         // from this computer from items sent elsewhere by the same profile.
-                        oPa.SetProperty(sPropName1, System.Environment.MachineName);
+                        oPa.SetProperty(sPropOriginatorMachineName, System.Environment.MachineName);
                     }
                     catch { }
                 }
@@ -119,7 +119,7 @@ namespace UniSent2010_shared
                     try
                     {
                         oPa = myMeeting.PropertyAccessor;
-                        oPa.SetProperty(sPropName1, System.Environment.MachineName);
+                        oPa.SetProperty(sPropOriginatorMachineName, System.Environment.MachineName);
                     }
                     catch { }
                 }
@@ -134,7 +134,7 @@ namespace UniSent2010_shared
                     try
                     {
                         oPa = myTaskRequestAccept.PropertyAccessor;
-                        oPa.SetProperty(sPropName1, System.Environment.MachineName);
+                        oPa.SetProperty(sPropOriginatorMachineName, System.Environment.MachineName);
                     }
                     catch { }
                 }
@@ -149,7 +149,7 @@ namespace UniSent2010_shared
                     try
                     {
                         oPa = myTaskRequestDecline.PropertyAccessor;
-                        oPa.SetProperty(sPropName1, System.Environment.MachineName);
+                        oPa.SetProperty(sPropOriginatorMachineName, System.Environment.MachineName);
                     }
                     catch { }
                 }
@@ -164,7 +164,7 @@ namespace UniSent2010_shared
                     try
                     {
                         oPa = myTaskRequestUpdate.PropertyAccessor;
-                        oPa.SetProperty(sPropName1, System.Environment.MachineName);
+                        oPa.SetProperty(sPropOriginatorMachineName, System.Environment.MachineName);
                     }
                     catch { }
                 }
@@ -179,7 +179,7 @@ namespace UniSent2010_shared
                     try
                     {
                         oPa = myTaskRequest.PropertyAccessor;
-                        oPa.SetProperty(sPropName1, System.Environment.MachineName);
+                        oPa.SetProperty(sPropOriginatorMachineName, System.Environment.MachineName);
                     }
                     catch { }
                 }
@@ -530,18 +530,18 @@ namespace UniSent2010_shared
                                 sSenderID = sSenderID.Substring(iIndex);
                             }
                         }
-                        string sFlag1 = null;
+                        string sStampedMachineName = null;
                         try
                         {
                             oPa = myMail.PropertyAccessor;
-                            sFlag1 = oPa.GetProperty(sPropName1).ToString();
+                            sStampedMachineName = oPa.GetProperty(sPropOriginatorMachineName).ToString();
                         }
                         catch { }
                         // A case-insensitive match against this computer's name is the only way
-                        // oPa survives. A missing stamp leaves sFlag1 null, and so does a failed
+                        // oPa survives. A missing stamp leaves sStampedMachineName null, and so does a failed
                         // read. A null never compares equal, so oPa is cleared. The fallback
                         // lookup below then gets null and returns no folder.
-                        if (String.Compare(sFlag1, sMachineName, true) != 0)
+                        if (String.Compare(sStampedMachineName, sMachineName, true) != 0)
                         {
                             NAR(oPa);
                             oPa = null;
@@ -555,14 +555,14 @@ namespace UniSent2010_shared
                     catch { }
                     if (myMeeting != null)
                     {
-                        string sFlag1 = null;
+                        string sStampedMachineName = null;
                         try
                         {
                             oPa = myMeeting.PropertyAccessor;
-                            sFlag1 = oPa.GetProperty(sPropName1).ToString();
+                            sStampedMachineName = oPa.GetProperty(sPropOriginatorMachineName).ToString();
                         }
                         catch { }
-                        if (String.Compare(sFlag1, sMachineName, true) != 0)
+                        if (String.Compare(sStampedMachineName, sMachineName, true) != 0)
                         {
                             NAR(oPa);
                             oPa = null;
@@ -576,14 +576,14 @@ namespace UniSent2010_shared
                     catch { }
                     if (myTaskRequestAccept != null)
                     {
-                        string sFlag1 = null;
+                        string sStampedMachineName = null;
                         try
                         {
                             oPa = myTaskRequestAccept.PropertyAccessor;
-                            sFlag1 = oPa.GetProperty(sPropName1).ToString();
+                            sStampedMachineName = oPa.GetProperty(sPropOriginatorMachineName).ToString();
                         }
                         catch { }
-                        if (String.Compare(sFlag1, sMachineName, true) != 0)
+                        if (String.Compare(sStampedMachineName, sMachineName, true) != 0)
                         {
                             NAR(oPa);
                             oPa = null;
@@ -597,14 +597,14 @@ namespace UniSent2010_shared
                     catch { }
                     if (myTaskRequestDecline != null)
                     {
-                        string sFlag1 = null;
+                        string sStampedMachineName = null;
                         try
                         {
                             oPa = myTaskRequestDecline.PropertyAccessor;
-                            sFlag1 = oPa.GetProperty(sPropName1).ToString();
+                            sStampedMachineName = oPa.GetProperty(sPropOriginatorMachineName).ToString();
                         }
                         catch { }
-                        if (String.Compare(sFlag1, sMachineName, true) != 0)
+                        if (String.Compare(sStampedMachineName, sMachineName, true) != 0)
                         {
                             NAR(oPa);
                             oPa = null;
@@ -618,14 +618,14 @@ namespace UniSent2010_shared
                     catch { }
                     if (myTaskRequestUpdate != null)
                     {
-                        string sFlag1 = null;
+                        string sStampedMachineName = null;
                         try
                         {
                             oPa = myTaskRequestUpdate.PropertyAccessor;
-                            sFlag1 = oPa.GetProperty(sPropName1).ToString();
+                            sStampedMachineName = oPa.GetProperty(sPropOriginatorMachineName).ToString();
                         }
                         catch { }
-                        if (String.Compare(sFlag1, sMachineName, true) != 0)
+                        if (String.Compare(sStampedMachineName, sMachineName, true) != 0)
                         {
                             NAR(oPa);
                             oPa = null;
@@ -639,14 +639,14 @@ namespace UniSent2010_shared
                     catch { }
                     if (myTaskRequest != null)
                     {
-                        string sFlag1 = null;
+                        string sStampedMachineName = null;
                         try
                         {
                             oPa = myTaskRequest.PropertyAccessor;
-                            sFlag1 = oPa.GetProperty(sPropName1).ToString();
+                            sStampedMachineName = oPa.GetProperty(sPropOriginatorMachineName).ToString();
                         }
                         catch { }
-                        if (String.Compare(sFlag1, sMachineName, true) != 0)
+                        if (String.Compare(sStampedMachineName, sMachineName, true) != 0)
                         {
                             NAR(oPa);
                             oPa = null;
