@@ -204,7 +204,7 @@ namespace UniSent2010_shared
         {
             Microsoft.Office.Interop.Outlook.Store oStore = null;
             Microsoft.Office.Interop.Outlook.Folders oFlds = null;
-            Microsoft.Office.Interop.Outlook.MAPIFolder oFldRamaRet = null;
+            Microsoft.Office.Interop.Outlook.MAPIFolder oFldRet = null;
 
             if (!string.IsNullOrEmpty(sSenderID))
             {
@@ -246,7 +246,7 @@ namespace UniSent2010_shared
                                 {
                                     try
                                     {
-                                        oFldRamaRet = oStore.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
+                                        oFldRet = oStore.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
                                         break;
                                     }
                                     catch { break; }
@@ -259,7 +259,7 @@ namespace UniSent2010_shared
 
             NAR(oStore);
             NAR(oFlds);
-            return oFldRamaRet;
+            return oFldRet;
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace UniSent2010_shared
                 Microsoft.Office.Interop.Outlook.Store oStore = null;
                 Microsoft.Office.Interop.Outlook.Folders oFlds = null;
                 Microsoft.Office.Interop.Outlook.MAPIFolder oFld = null;
-                Microsoft.Office.Interop.Outlook.MAPIFolder oFldRamaRet = null;
+                Microsoft.Office.Interop.Outlook.MAPIFolder oFldRet = null;
                 byte[] bTags = null; ;
                 string sSenderID = null;
                 if (string.IsNullOrEmpty(sSenderID))
@@ -356,7 +356,7 @@ namespace UniSent2010_shared
                                         || oStoreType == Microsoft.Office.Interop.Outlook.OlExchangeStoreType.olAdditionalExchangeMailbox
                                         )
                                     {
-                                        string sTmp = "";
+                                        string sStoreEntryID = "";
                                         NAR(oPa2);
                                         oPa2 = null;
                                         try { oPa2 = oStore.PropertyAccessor; }
@@ -368,19 +368,19 @@ namespace UniSent2010_shared
                                             catch { }
                                             if (bTags != null)
                                             {
-                                                // sTmp was reset to "" for this store above, so a
+                                                // sStoreEntryID was reset to "" for this store above, so a
                                                 // failed read here cannot match on a previous
                                                 // store's text.
-                                                try { sTmp = System.Text.ASCIIEncoding.ASCII.GetString(bTags).Replace("\0", "").ToUpper(); }
+                                                try { sStoreEntryID = System.Text.ASCIIEncoding.ASCII.GetString(bTags).Replace("\0", "").ToUpper(); }
                                                 catch { }
                                             }
                                             // This is a substring test on upper-cased text, not
                                             // equality. The first secondary mailbox whose property
                                             // contains the key wins, so overlapping keys resolve
                                             // to whichever store comes first.
-                                            if (sTmp.Contains(sSenderID))
+                                            if (sStoreEntryID.Contains(sSenderID))
                                             {
-                                                try { oFldRamaRet = (Microsoft.Office.Interop.Outlook.MAPIFolder)oStore.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail); }
+                                                try { oFldRet = (Microsoft.Office.Interop.Outlook.MAPIFolder)oStore.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail); }
                                                 catch { }
                                                 // The search ends at the first matching store, even
                                                 // when its Sent Items folder could not be opened.
@@ -398,7 +398,7 @@ namespace UniSent2010_shared
                 NAR(oPa2);
                 NAR(oStore);
                 NAR(oFlds);
-                return oFldRamaRet;
+                return oFldRet;
             }
 
         /// <summary>
