@@ -276,7 +276,7 @@ namespace UniSent2010_shared
                 Microsoft.Office.Interop.Outlook.Folders oFlds = null;
                 Microsoft.Office.Interop.Outlook.MAPIFolder oFld = null;
                 Microsoft.Office.Interop.Outlook.MAPIFolder oFldRet = null;
-                byte[] bTags = null; ;
+                byte[] bTags = null;
                 string sSenderID = null;
                 if (string.IsNullOrEmpty(sSenderID))
                 {
@@ -380,7 +380,7 @@ namespace UniSent2010_shared
                                             // to whichever store comes first.
                                             if (sStoreEntryID.Contains(sSenderID))
                                             {
-                                                try { oFldRet = (Microsoft.Office.Interop.Outlook.MAPIFolder)oStore.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail); }
+                                                try { oFldRet = oStore.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail); }
                                                 catch { }
                                                 // The search ends at the first matching store, even
                                                 // when its Sent Items folder could not be opened.
@@ -411,16 +411,11 @@ namespace UniSent2010_shared
             string resp = "";
             try
             {
-                object[] objValues = new object[] { };
-                Type t = item.GetType();
-                resp = t.InvokeMember(
+                resp = item.GetType().InvokeMember(
                     "MessageClass",
                     System.Reflection.BindingFlags.GetField | System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance,
-                    null, item, objValues
+                    null, item, new object[] { }
                 ).ToString();
-
-                objValues = null;
-                t = null;
             }
             catch { }
             return resp;
