@@ -470,7 +470,7 @@ namespace UniSent2010_shared
         /// </summary>
         private void handleItemAdd(object Item)
         {
-            DebugOut(" begin");
+            DebugOut("handleItemAdd begin");
 
             Microsoft.Office.Interop.Outlook.PropertyAccessor oPa = null;
             Microsoft.Office.Interop.Outlook.MailItem myMail = null;
@@ -649,7 +649,7 @@ namespace UniSent2010_shared
                     }
                 }
 
-                DebugOut("Before GetRightSentItemsFolder(sSenderID)");
+                DebugOut("Before GetRightSentItemsFolderBySenderID(sSenderID)");
                 // sSenderID is filled only for mail items, so other item types always skip this
                 // lookup and depend on the machine-name stamp. For mail, this search runs even
                 // when the stamp is absent or belongs to another computer.
@@ -664,7 +664,7 @@ namespace UniSent2010_shared
                 oPa = null;
                 if (oMAPIFolder != null)
                 {
-                    DebugOut("oFld != null");
+                    DebugOut("oMAPIFolder != null");
                     // The class tests are repeated here rather than kept from the first chain.
                     // They must match it branch for branch, so that the variable moved is the one
                     // that was cast above.
@@ -780,7 +780,7 @@ namespace UniSent2010_shared
         /// </summary>
         private bool SetAuthor(PropertyAccessor oPa)
         {
-            DebugOut("SetAutor begins");
+            DebugOut("SetAuthor begins");
 
             bool blnRetValue = false;
             if (oPa != null)
